@@ -1,4 +1,5 @@
 using PartscheckSoap;
+using PartscheckService = PartscheckSoap.PartscheckService;
 using PCGeneric.Quote;
 using System;
 using System.Collections.Generic;

@@ -288,6 +288,8 @@ namespace PCGeneric
                         processor = new QuotePackages.PPGProcessor(hash, this.databasePath, this.imagesPath, maxImages);
                         break;
                 }
+
+                this.updateServiceRunnerConfig(configData);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// The tests change the working folder, which the program reads its settings from: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PCGeneric.Tests
+{
+    /// <summary>
+    /// A working folder made from stubs/example: the program's settings, the stand-in Partscheck folder and the packages' data.
+    /// </summary>
+    class Workspace : IDisposable
+    {
+        public readonly string path = Path.Combine(Path.GetTempPath(), "pcgeneric-" + Guid.NewGuid().ToString("N"));
+        private readonly string previous = Directory.GetCurrentDirectory();
+
+        public Workspace(params string[] hashes)
+        {
+            copy(Path.Combine(repository(), "stubs", "example"), this.path);
+            Directory.SetCurrentDirectory(this.path);
+            File.WriteAllText("PCGeneric.ini", "[Partscheck]\nsoapUrl=file:partscheck\n");
+            for (int i = 0; i < hashes.Length; i++)
+                File.AppendAllText("PCGeneric.ini", "clientHash" + (i + 1) + "=" + hashes[i] + "\n");
+        }
+
+        public static string repository()
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs", "example")))
+                folder = Path.GetDirectoryName(folder);
+            return folder;
+        }
+
+        public void run()
+        {
+            new PCGenericProcessor().process();
+        }
+
+        public JToken json(string file)
+        {
+            return File.Exists(file) ? JToken.Parse(File.ReadAllText(file)) : null;
+        }
+
+        public void writeJson(string file, object value)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
+            File.WriteAllText(file, JsonConvert.SerializeObject(value));
+        }
+
+        private static void copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string folder in Directory.GetDirectories(from))
+                copy(folder, Path.Combine(to, Path.GetFileName(folder)));
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(this.previous);
+            Directory.Delete(this.path, true);
+        }
+    }
+}
