@@ -30,7 +30,7 @@ namespace EVVOVANDatabase
 
         public MSAccessDatabase(string path)
         {
-            this.path = path;
+            this.path = System.IO.Path.GetFullPath(path);
         }
 
         public override DbConnection connect()

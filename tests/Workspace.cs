@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -37,6 +39,26 @@ namespace PCGeneric.Tests
         public void run()
         {
             new PCGenericProcessor().process();
+        }
+
+        /// <summary>
+        /// Runs an SQL script of the repository (a stand-in schema or example data) in the working folder.
+        /// </summary>
+        public void script(string file)
+        {
+            using (var connection = new SqliteConnection("Data Source=:memory:;Pooling=False"))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = File.ReadAllText(Path.Combine(repository(), file));
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public List<Dictionary<string, string>> select(string database, string sql)
+        {
+            EVVOVANLib.Database.add("test", new EVVOVANDatabase.MSAccessDatabase(database));
+            return EVVOVANLib.Database.select("test", sql);
         }
 
         public JToken json(string file)
