@@ -317,6 +317,24 @@ true,{14});";
 
         protected void writeRemotePriceUpdateNewLine(O4B.O4BPriceUpdate priceUpdate)
         {
+            string sql_getMaxItemNo = @"SELECT 
+iif(MAX(ItemNo) is null, 0,MAX(ItemNo))  AS maxItemNo
+FROM [Quotation Parts]
+where [Sales Order Number] = '{0}';";
+
+            List<Dictionary<string, string>> result = Database.select(database, sql_getMaxItemNo, escapeSql(priceUpdate.quoteNumber));
+            string itemNo = (Int32.Parse(result[0]["maxItemNo"]) + 1).ToString();
+            string pItemNo = (Int32.Parse(getMaxPItemNo(priceUpdate.quoteNumber)) + 1).ToString();
+
+            string sql_insert = @"INSERT INTO [Quotation Parts]
+                                ([Sales Order Number], ItemNo, PItemNo, Qty, PartType, [Description], PartNo, List)
+                            VALUES
+                                ('{0}', {1}, {2}, {3}, '{4}', '{5}', '{6}', {7});";
+
+            Database.insert(database, sql_insert, escapeSql(priceUpdate.quoteNumber), itemNo, pItemNo, sqlNumber(priceUpdate.quantityRequested), escapeSql(priceUpdate.getPartType()), escapeSql(priceUpdate.partDescription), escapeSql(priceUpdate.insurerPartNumber), sqlNumber(priceUpdate.insurerListPrice));
+
+            Debug.writeLine("New Line PItemNo: " + pItemNo, ErrorLevel.VERBOSE);
+            PCSoap.updateNewItemLineNo(this.hash, priceUpdate.draftItemId, pItemNo);
         }
 
         protected void writeRemotePriceUpdates(O4B.O4BPriceUpdate priceUpdate)
@@ -328,9 +346,9 @@ true,{14});";
                                     [Description] = '{3}',
                                     PartNo = '{4}',
                                     List = {5}                                    
-                            WHERE [PItemNo] = {0};";
+                            WHERE [PItemNo] = {0} AND [Sales Order Number] = '{6}';";
 
-            Database.update(database, sql_priceUpdate, sqlNumber(priceUpdate.lineNumber), sqlNumber(priceUpdate.quantityRequested), escapeSql(priceUpdate.getPartType()), escapeSql(priceUpdate.partDescription), escapeSql(priceUpdate.insurerPartNumber), sqlNumber(priceUpdate.insurerListPrice));
+            Database.update(database, sql_priceUpdate, sqlNumber(priceUpdate.lineNumber), sqlNumber(priceUpdate.quantityRequested), escapeSql(priceUpdate.getPartType()), escapeSql(priceUpdate.partDescription), escapeSql(priceUpdate.insurerPartNumber), sqlNumber(priceUpdate.insurerListPrice), escapeSql(priceUpdate.quoteNumber));
         }
 
         public override void mergePriceUpdates()

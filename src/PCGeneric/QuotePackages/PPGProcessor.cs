@@ -211,7 +211,7 @@ namespace PCGeneric.QuotePackages
 
         private void writeRemotePurchaseOrderHeader(PurchaseOrderHeader_V2 header)
         {
-            Database.delete(PCDatabase, "DELETE FROM PartsCheckPO WHERE poID_PK = {0}", header.quoteNr);
+            Database.delete(PCDatabase, "DELETE FROM PartsCheckPO WHERE poID_PK = {0}", header.poID);
 
             string formattedSql = @"INSERT INTO PartsCheckPO
                                     (poID_PK, quoteNr, poNumber, poDate, isCredit, poStatusDescn, supplierID, clientName, clientABN, clientStreet, clientSuburb, clientPostCode, clientContactPh, clientContactFax, clientContactEmail, stateDescn, countryDescn, poTotValueCost, poTotValueRetail, syncMe, syncMeDateTime) 
@@ -338,7 +338,7 @@ namespace PCGeneric.QuotePackages
 
         private void writeRemotePriceUpdate(PriceUpdate priceUpdate)
         {
-            Database.delete(PCDatabase, "DELETE FROM PartsCheckPriceUpdate WHERE draftID_fPK = {0}", priceUpdate.draftID_fPK);
+            Database.delete(PCDatabase, "DELETE FROM PartsCheckPriceUpdate WHERE draftItemID_fPK = {0}", priceUpdate.draftItemID_fPK);
 
             string sql = @"INSERT INTO PartsCheckPriceUpdate
                                     (quoteNr, draftID_fPK, draftItemID_fPK, insPartNr, insListPrice, insMarkup, LineNo, localIsSynced, localIsSynctedDateTime, QtyRequested, QtyQuoted, partDescn)
