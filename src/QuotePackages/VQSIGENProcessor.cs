@@ -358,7 +358,7 @@ FROM QUOTE_BODY";
             string description = priceUpdate.partDescription;
             string side = findSideString(description);
             description = getCleanDescription(description, side);
-            if (side == null) side = "";
+            side = findSideLetter(side);
 
             int quantity = int.Parse(priceUpdate.quantityRequested);
             double insurerListPrice = double.Parse(priceUpdate.insurerListPrice);
@@ -420,7 +420,7 @@ where qh.QUH_NUMBER = '{0}'
                 Debug.writeLine("Image Path, doest Exist.", ErrorLevel.CRITICAL);
                 return false;
             }
-            var path = basePath.FullName + "\\" + quote.getQuoteNumber().PadLeft(7, '0') + "\\Quote\\Images\\";
+            var path = Path.Combine(basePath.FullName, quote.getQuoteNumber().PadLeft(7, '0'), "Quote", "Images") + Path.DirectorySeparatorChar;
             Debug.writeLine("Quote Image Directory '" + path + "'", ErrorLevel.INFORMATION);
             var imageDir = new DirectoryInfo(path);
             var files = imageDir.GetFiles().ToList();
