@@ -7,14 +7,6 @@ namespace PCGeneric.Tests
 {
     public class AQTests
     {
-        private static Workspace aq()
-        {
-            var workspace = new Workspace("aqclient");
-            workspace.script("stubs/schema/aq.sql");
-            workspace.script("stubs/example/aq/data.sql");
-            return workspace;
-        }
-
         private static string[] statusFlags(Workspace workspace)
         {
             return workspace.json("partscheck/aqclient/statusflags.json").SelectMany(packet => packet["statusAry"]).Select(flag => (string)flag["draftItemID"] + "=" + (string)flag["newStatusFlag"]).ToArray();
@@ -23,7 +15,7 @@ namespace PCGeneric.Tests
         [Fact]
         public void validQuotesAreSentWithTheirPartLinesAndImages()
         {
-            using (var workspace = aq())
+            using (var workspace = Workspace.withDatabases("aqclient", "aq"))
             {
                 workspace.writeJson("partscheck/aqclient/quotes.json", new[] { "1001", "abc", "9999", "UPDATE_CONFIG", "SEND_ERROR_REPORT", "1002" });
 
@@ -44,7 +36,7 @@ namespace PCGeneric.Tests
         [Fact]
         public void purchaseOrdersSetTheLinesPartLogInvoicesAndOrderFigures()
         {
-            using (var workspace = aq())
+            using (var workspace = Workspace.withDatabases("aqclient", "aq"))
             {
                 workspace.run();
 
@@ -72,7 +64,7 @@ namespace PCGeneric.Tests
         [Fact]
         public void aLineTheUserChangedIsLeftAndReportedAsUserModified()
         {
-            using (var workspace = aq())
+            using (var workspace = Workspace.withDatabases("aqclient", "aq"))
             {
                 workspace.select("aq/aqqtet.mdb", "UPDATE qtet SET Part_ord_status = 'X' WHERE LnSeq IN (1, 5)");
                 var order = workspace.json("partscheck/aqclient/orders/1001.json");
@@ -95,7 +87,7 @@ namespace PCGeneric.Tests
         [Fact]
         public void priceUpdatesSetTheLinesAddNewOnesAndRollUpTheTotals()
         {
-            using (var workspace = aq())
+            using (var workspace = Workspace.withDatabases("aqclient", "aq"))
             {
                 workspace.run();
 

@@ -9,9 +9,7 @@ namespace PCGeneric.Tests
     {
         private static Workspace qp(string ddfHash = null)
         {
-            var workspace = new Workspace("qpclient");
-            workspace.script("stubs/schema/qp.sql");
-            workspace.script("stubs/example/qp/data.sql");
+            var workspace = Workspace.withDatabases("qpclient", "qp");
             ddfHash = ddfHash ?? System.Convert.ToHexString(MD5.HashData(File.ReadAllBytes("qp/user.ddf")));
             File.AppendAllText("PCGeneric.ini", "[QuotePlus]\npath=qp/user.ddf\nhash=" + ddfHash.ToLowerInvariant() + "\n");
             return workspace;

@@ -28,6 +28,17 @@ namespace PCGeneric.Tests
                 File.AppendAllText("PCGeneric.ini", "clientHash" + (i + 1) + "=" + hashes[i] + "\n");
         }
 
+        /// <summary>
+        /// A working folder with the package's databases made from its stand-in schema and the example's data.
+        /// </summary>
+        public static Workspace withDatabases(string hash, string package)
+        {
+            var workspace = new Workspace(hash);
+            workspace.script("stubs/schema/" + package + ".sql");
+            workspace.script("stubs/example/" + package + "/data.sql");
+            return workspace;
+        }
+
         public static string repository()
         {
             string folder = AppContext.BaseDirectory;
