@@ -131,8 +131,9 @@ namespace PartscheckSoap
 
         public static void purchaseOrderSynced(string hash, string quoteNr)
         {
-            string file = Path.Combine(clientFile(hash, "orders"), quoteNr + ".json");
-            string synced = Path.Combine(clientFile(hash, "orders"), "synced");
+            string orders = clientFile(hash, "orders");
+            string file = Path.Combine(orders, quoteNr + ".json");
+            string synced = Path.Combine(orders, "synced");
 
             if (!File.Exists(file))
                 return;
