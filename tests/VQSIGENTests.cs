@@ -79,7 +79,7 @@ namespace PCGeneric.Tests
             workspace.run();
 
             Assert.Equal(new[] { "2 1 2 HEADLAMP R 1 705 560 705 84002FL011 1 ", "5 1 4 BUMPER BRACKET L 2 85.5 60 171 57707FL010 2 1" }, items("QUI_ID IN (2, 5)"));
-            Assert.Equal("{\"draftItemId\":\"9502\",\"lineNo\":\"5\"}", workspace.json("partscheck/vqsclient/newlines.json").Single().ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("{\"draftItemId\":\"9502\",\"lineNo\":\"4\"}", workspace.json("partscheck/vqsclient/newlines.json").Single().ToString(Newtonsoft.Json.Formatting.None));
             Assert.Contains("Found Multiple Quote lines for update (0)", File.ReadAllText("PCGeneric.log"));
             Assert.Single(items("QUI_QUB_ID = 2"));
         }

@@ -366,7 +366,7 @@ FROM QUOTE_BODY";
             Database.insert(database, sql, escapeSqlString(priceUpdate.quoteNumber.PadLeft(7, '0')), quantity, insurerListPrice, convertItemType(priceUpdate.itemType), orderStatus, escapeSqlString(description), escapeSqlString(priceUpdate.insurerPartNumber), escapeSqlString(side), priceUpdate.costPrice);
 
             sql = @"select 
-    qi.QUI_ID 
+    qi.QUI_ID, qi.QUI_NUMBER 
 FROM QUOTE_ITEM qi
 inner join QUOTE_BODY qb on qb.QUB_ID = qi.QUI_QUB_ID
 inner join QUOTE_HEADER qh on qh.QUH_ID = qb.QUB_QUH_ID
@@ -385,7 +385,7 @@ where qh.QUH_NUMBER = '{0}'
             else
             {
                 Debug.writeLine("New Line Id: " + data[0]["QUI_ID"], ErrorLevel.VERBOSE);
-                PartscheckSoap.PCSoap.updateNewItemLineNo(hash, priceUpdate.draftItemId, data[0]["QUI_ID"].ToString());
+                PartscheckSoap.PCSoap.updateNewItemLineNo(hash, priceUpdate.draftItemId, data[0]["QUI_NUMBER"].ToString());
             }
         }
 
