@@ -77,9 +77,11 @@ namespace PCGeneric.Tests
         }
 
         [Theory]
-        [InlineData("00:00:00", "23:59:59", "30")]
-        [InlineData("00:00:00", "00:00:00", "300")]
-        public void serviceRunnerGetsThePeakOrOffPeakInterval(string peakStart, string peakEnd, string interval)
+        [InlineData("00:00:00", "23:59:59", "30", "300", "30")]
+        [InlineData("00:00:00", "00:00:00", "30", "300", "300")]
+        [InlineData("00:00:00", "23:59:59", "1", "300", "2")]
+        [InlineData("00:00:00", "00:00:00", "30", "0", "2")]
+        public void serviceRunnerGetsThePeakOrOffPeakIntervalAndTwoAtLeast(string peakStart, string peakEnd, string peakInterval, string offInterval, string interval)
         {
             using (var workspace = new Workspace("xmlclient"))
             {
@@ -88,6 +90,8 @@ namespace PCGeneric.Tests
                 var config = workspace.json("partscheck/xmlclient/config.json");
                 config["ConfigPeakStart"] = peakStart;
                 config["ConfigPeakEnd"] = peakEnd;
+                config["ConfigIntervalPeak"] = peakInterval;
+                config["ConfigIntervalOff"] = offInterval;
                 workspace.writeJson("partscheck/xmlclient/config.json", config);
 
                 workspace.run();

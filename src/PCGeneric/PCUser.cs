@@ -126,8 +126,8 @@ namespace PCGeneric
                     if (Int32.TryParse(configData.ConfigIntervalPeak, out convertedInteger))
                         if (convertedInteger < 2)
                             newInterval = "2";
-
-                    newInterval = convertedInteger.ToString();
+                        else
+                            newInterval = convertedInteger.ToString();
 
                 }
                 else
@@ -135,8 +135,8 @@ namespace PCGeneric
                     if (Int32.TryParse(configData.ConfigIntervalOff, out convertedInteger))
                         if (convertedInteger < 2)
                             newInterval = "2";
-
-                    newInterval = convertedInteger.ToString();
+                        else
+                            newInterval = convertedInteger.ToString();
                 }
 
                 instance.set(domain, "everyNSeconds", newInterval);
