@@ -20,6 +20,7 @@ namespace PCGeneric.Tests
         {
             using (var workspace = qp())
             {
+                File.Copy("qp/images/5001_front.png", "qp/images/50010_front.png");
                 workspace.run();
 
                 Assert.Empty(workspace.json("partscheck/qpclient/quotes.json"));

@@ -158,7 +158,7 @@ ORDER BY LineNo";
 
         public override string getFileFilter(BaseQuote quote)
         {
-            return quote.getQuoteNumber() + "*";
+            return quote.getQuoteNumber() + "_*";
         }
 
         public override void syncPurchaseOrders()
