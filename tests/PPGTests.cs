@@ -22,7 +22,7 @@ namespace PCGeneric.Tests
                 Assert.StartsWith("PPG BM|v", (string)first["header"]["localAppVersion"]);
                 Assert.EndsWith("|auto", (string)second["header"]["localAppVersion"]);
                 Assert.Equal("JOHN SMITH", (string)first["header"]["EstimatorName"]);
-                Assert.Equal(new[] { "FRONT BAR", "GRILLE" }, first["lines"].Select(line => (string)line["Description"]));
+                Assert.Equal(new[] { "FRONT BAR 92272001 520", "GRILLE 92272002 180" }, first["lines"].Select(line => line["Description"] + " " + line["PartNR"] + " " + line["TradePrice"]));
                 Assert.Single(first["images"]);
             }
         }
