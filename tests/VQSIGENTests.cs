@@ -74,11 +74,14 @@ namespace PCGeneric.Tests
             var other = updates[0].DeepClone();
             other["quoteNr"] = "0004003";
             ((Newtonsoft.Json.Linq.JArray)updates).Add(other);
+            // the quote number as the quote list holds it, and a price written with a thousands separator
+            updates[0]["quoteNr"] = "4001";
+            updates[0]["insListPrice"] = "1,705";
             workspace.writeJson("partscheck/vqsclient/priceupdates.json", updates);
 
             workspace.run();
 
-            Assert.Equal(new[] { "2 1 2 HEADLAMP R 1 705 560 705 84002FL011 1 ", "5 1 4 BUMPER BRACKET L 2 85.5 60 171 57707FL010 2 1" }, items("QUI_ID IN (2, 5)"));
+            Assert.Equal(new[] { "2 1 2 HEADLAMP R 1 1705 560 1705 84002FL011 1 ", "5 1 4 BUMPER BRACKET L 2 85.5 60 171 57707FL010 2 1" }, items("QUI_ID IN (2, 5)"));
             Assert.Equal("{\"draftItemId\":\"9502\",\"lineNo\":\"4\"}", workspace.json("partscheck/vqsclient/newlines.json").Single().ToString(Newtonsoft.Json.Formatting.None));
             Assert.Contains("Found Multiple Quote lines for update (0)", File.ReadAllText("PCGeneric.log"));
             Assert.Single(items("QUI_QUB_ID = 2"));

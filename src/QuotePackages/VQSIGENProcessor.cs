@@ -236,7 +236,7 @@ where qh.QUH_ACTIVE = 1 and qh.QUH_ARCHIVED = 0 and qh.QUH_NUMBER = '{0}' and qi
         inner join QUOTE_HEADER qh on qh.QUH_ID = qb.QUB_QUH_ID
         where qh.QUH_NUMBER = '{0}' and qh.QUH_ARCHIVED = 0 and QUH_ACTIVE = 1;";
 
-            var data = Database.select(database, sql, escapeSqlString(priceUpdate.quoteNumber));
+            var data = Database.select(database, sql, escapeSqlString(priceUpdate.quoteNumber.PadLeft(7, '0')));
             if (data.Count != 1)
             {
                 Debug.writeLine("Found Multiple Quote lines for update (" + data.Count + ") should be one Quote:" + priceUpdate.quoteNumber + " Line: " + priceUpdate.lineNumber + ".", ErrorLevel.CRITICAL, ErrorType.NO_CONSOLE);
@@ -256,7 +256,7 @@ where QUI_QUB_ID = {0} and QUI_NUMBER = {7};";
             string side = findSideString(description);
             description = getCleanDescription(description, side);
             side = findSideLetter(side);
-            Database.update(database, sql, data[0]["qubId".ToUpper()], escapeSqlString(description), escapeSqlString(side), priceUpdate.quantityRequested,priceUpdate.insurerListPrice,escapeSqlString(priceUpdate.insurerPartNumber), priceUpdate.costPrice, priceUpdate.lineNumber);
+            Database.update(database, sql, data[0]["qubId".ToUpper()], escapeSqlString(description), escapeSqlString(side), int.Parse(priceUpdate.quantityRequested),double.Parse(priceUpdate.insurerListPrice),escapeSqlString(priceUpdate.insurerPartNumber), double.Parse(priceUpdate.costPrice), int.Parse(priceUpdate.lineNumber));
         }
 
         public string convertItemType(string type)
@@ -363,7 +363,7 @@ FROM QUOTE_BODY";
             int quantity = int.Parse(priceUpdate.quantityRequested);
             double insurerListPrice = double.Parse(priceUpdate.insurerListPrice);
             string orderStatus = "Not Ordered";
-            Database.insert(database, sql, escapeSqlString(priceUpdate.quoteNumber.PadLeft(7, '0')), quantity, insurerListPrice, convertItemType(priceUpdate.itemType), orderStatus, escapeSqlString(description), escapeSqlString(priceUpdate.insurerPartNumber), escapeSqlString(side), priceUpdate.costPrice);
+            Database.insert(database, sql, escapeSqlString(priceUpdate.quoteNumber.PadLeft(7, '0')), quantity, insurerListPrice, convertItemType(priceUpdate.itemType), orderStatus, escapeSqlString(description), escapeSqlString(priceUpdate.insurerPartNumber), escapeSqlString(side), double.Parse(priceUpdate.costPrice));
 
             sql = @"select 
     qi.QUI_ID, qi.QUI_NUMBER 
