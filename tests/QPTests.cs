@@ -32,6 +32,19 @@ namespace PCGeneric.Tests
             }
         }
 
+        [Fact]
+        public void aQuoteWhoseImagesFailToUploadStaysListedWithTheQuotesAfterIt()
+        {
+            using (var workspace = qp())
+            {
+                File.WriteAllText("qp/images/5001_notes.txt", "not an image");
+
+                Assert.Throws<InvalidDataException>(() => workspace.run());
+
+                Assert.Equal(new[] { "5001", "5002" }, workspace.json("partscheck/qpclient/quotes.json").Select(quote => (string)quote));
+            }
+        }
+
         [Theory]
         [InlineData("changed")]
         [InlineData("missing")]

@@ -336,13 +336,12 @@ namespace PCGeneric
 
             EVVOVANTools.Debug.writeLine("Found '" + quotesToUpdate.Count.ToString() + "' quotes to update (" + String.Join(", ", quoteNumbers.ToArray()) + ")", EVVOVANTools.ErrorLevel.DEBUG);
 
-            this.processor.clearQuoteToUpdate(quotesToUpdate);
-
             foreach (Quote.BaseQuote quote in quotesToUpdate)
             {
                 EVVOVANTools.Debug.writeLine("Processing request for quote '" + quote + "'", EVVOVANTools.ErrorLevel.DEBUG);
 
-                this.processor.processQuoteRequest(quote, this.filterPattern);
+                if (this.processor.processQuoteRequest(quote, this.filterPattern) || !this.processor.isQuoteNumberValid(quote))
+                    this.processor.clearQuoteToUpdate(new List<Quote.BaseQuote> { quote });
             }
 
             if (this.doProcessOrders())
