@@ -63,7 +63,7 @@ namespace PCGeneric.Quote
 
             foreach (XmlNode modelNode in estimateNodes)
             {
-                string modelType = modelNode.Attributes["xsi:type"].Value;
+                string modelType = modelNode.Attributes["xsi:type"]?.Value;
                 if (modelType != "FullModelType") continue;
                 foreach (XmlNode node in modelNode.ChildNodes)
                 {
@@ -112,7 +112,7 @@ namespace PCGeneric.Quote
 
             foreach (XmlNode estimateNode in estimateNodes)
             {
-                string model = estimateNode.Attributes["xsi:type"].Value;
+                string model = estimateNode.Attributes["xsi:type"]?.Value;
                 if (model != "ValidPartType") continue;
                 DataLines dataLine = new DataLines();
                 dataLine.QuoteNo = quoteNumber;
