@@ -23,12 +23,30 @@ namespace PCGeneric.Tests
                 Assert.Equal("GLACIER WHITE", (string)first["header"]["VehColour"]);
                 Assert.Equal(new[] { "FRONT BUMPER BAR", "L/H HEADLAMP" }, first["lines"].Select(line => (string)line["Description"]));
                 Assert.Equal("412.50", (string)first["lines"][0]["TradePrice"]);
-                Assert.Contains(imports, import => (string)import["header"]["QuoteNo"] == "1002");
+                // its first Model and Part have no type
+                var second = imports.Single(import => (string)import["header"]["QuoteNo"] == "1002");
+                Assert.Equal("CAMRY", (string)second["header"]["VehModel"]);
+                Assert.Equal(new[] { "FRONT BUMPER BAR", "L/H HEADLAMP" }, second["lines"].Select(line => (string)line["Description"]));
 
                 Assert.True(File.Exists("xml/archive/quote-1001.xml"));
                 Assert.True(File.Exists("xml/archive/quote-1002.xml"));
                 Assert.False(File.Exists("xml/autosave/quote-1002.xml"));
                 Assert.True(File.Exists("xml/notes.xml"));
+            }
+        }
+
+        [Fact]
+        public void withoutTheAutosaveAndArchiveFoldersQuotesAreStillSentAndArchived()
+        {
+            using (var workspace = new Workspace("xmlclient"))
+            {
+                Directory.Delete("xml/autosave", true);
+                Directory.Delete("xml/archive", true);
+
+                workspace.run();
+
+                Assert.Equal("1001", (string)workspace.json("partscheck/xmlclient/imports/1.json")["header"]["QuoteNo"]);
+                Assert.True(File.Exists("xml/archive/quote-1001.xml"));
             }
         }
     }

@@ -25,6 +25,8 @@ namespace PCGeneric.QuotePackages
 
             var directoryInfo = new DirectoryInfo(baseDirectory);
             if (!directoryInfo.Exists) directoryInfo.Create();
+            Directory.CreateDirectory(this.autoSavePath);
+            Directory.CreateDirectory(this.archivePath);
         }
         
         public override List<Quote.BaseQuote> getQuotesToUpdate()
