@@ -149,10 +149,12 @@ namespace PCGeneric.Quote
 
         protected string getXMLFileContent(string path)
         {
-            StreamReader quoteReader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read));
-            string xml = quoteReader.ReadToEnd();
-            quoteReader.Close();
-            return xml;
+            using (StreamReader quoteReader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read)))
+            {
+                string xml = quoteReader.ReadToEnd();
+                quoteReader.Close();
+                return xml;
+            }
         }
     }
 }
