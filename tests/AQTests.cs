@@ -38,6 +38,13 @@ namespace PCGeneric.Tests
         {
             using (var workspace = Workspace.withDatabases("aqclient", "aq"))
             {
+                // before 1001's header, one without lines
+                var order = workspace.json("partscheck/aqclient/orders/1001.json");
+                var header = order["POHeaderLines_V2"][0].DeepClone();
+                header["poID"] = "700";
+                ((JArray)order["POHeaderLines_V2"]).Insert(0, header);
+                workspace.writeJson("partscheck/aqclient/orders/1001.json", order);
+
                 workspace.run();
 
                 var lines = workspace.select("aq/aqqtet.mdb", "SELECT * FROM qtet ORDER BY LnSeq");

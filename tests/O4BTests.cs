@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace PCGeneric.Tests
@@ -26,6 +27,16 @@ namespace PCGeneric.Tests
         {
             using (var workspace = Workspace.withDatabases("o4bclient", "o4b"))
             {
+                // before them, a header without lines and a line that the quote doesn't have
+                var order = workspace.json("partscheck/o4bclient/orders/Q3001.json");
+                var header = order["POHeaderLines_V2"][0].DeepClone();
+                header["poID"] = "900";
+                ((JArray)order["POHeaderLines_V2"]).Insert(0, header);
+                var line = order["PODataLines_V2"][0].DeepClone();
+                line["LineNo"] = "99";
+                ((JArray)order["PODataLines_V2"]).Insert(0, line);
+                workspace.writeJson("partscheck/o4bclient/orders/Q3001.json", order);
+
                 workspace.run();
 
                 var indent = workspace.select("o4b/o4b.mdb", "SELECT JobNo, OrderNo, ItemNo, Qty, Description, Supplier, Cost, List, [Sales Order Number] FROM Indents").Single();

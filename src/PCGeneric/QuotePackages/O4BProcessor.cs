@@ -235,6 +235,8 @@ where [Sales Order Number] = '{0}';";
 
                     foreach (var header in order.POHeaderLines_V2)
                     {
+                        if (!poLines.ContainsKey(header.poID))
+                            continue;
                         string jobId = getJobId(header.quoteNr);
                         foreach (var dataline in poLines[header.poID])
                         {
@@ -271,12 +273,17 @@ from [Quotation Parts]
 where [Sales Order Number] = '{0}' and PItemNo = {1};";
 
             List<Dictionary<string, string>> sel = Database.select(database, sql_quoteLine, escapeSql(quoteNumber), sqlNumber(lineNumber));
-            return sel[0];
+            return sel.Count == 0 ? null : sel[0];
         }
 
         private void writePurchaseOrderDataLine(string jobId, PurchaseOrderHeader_V2 header, PurchaseOrderData_V2 dataLine, List<PurchaseOrderData_V2> dataLines)
         {
             var quoteLine = getO4BQuoteLine(header.quoteNr, dataLine.LineNo);
+            if (quoteLine == null)
+            {
+                Debug.writeLine("No line '" + dataLine.LineNo + "' in quote '" + header.quoteNr + "' for purchase order '" + header.poNumber + "'", ErrorLevel.CRITICAL);
+                return;
+            }
             Dictionary<string, string> massage = JSON.decode<Dictionary<string, string>>(dataLine.partDescn);
 
             string sql_insert = @"insert into Indents

@@ -869,6 +869,8 @@ namespace PCGeneric.QuotePackages
 
                     foreach (PartscheckSoap.PartscheckService.PurchaseOrderHeader_V2 poh in orderData.POHeaderLines_V2)
                     {
+                        if (!quote_POLines.ContainsKey(poh.poID))
+                            continue;
                         foreach (PartscheckSoap.PartscheckService.PurchaseOrderData_V2 item in quote_POLines[poh.poID])
                         {
                             writePurchaseOrderDataLine(poh, item, quote_POLines[poh.poID]);
