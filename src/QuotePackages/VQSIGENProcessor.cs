@@ -423,7 +423,9 @@ where qh.QUH_NUMBER = '{0}'
             var path = Path.Combine(basePath.FullName, quote.getQuoteNumber().PadLeft(7, '0'), "Quote", "Images") + Path.DirectorySeparatorChar;
             Debug.writeLine("Quote Image Directory '" + path + "'", ErrorLevel.INFORMATION);
             var imageDir = new DirectoryInfo(path);
-            var files = imageDir.GetFiles().ToList();
+            if (!imageDir.Exists)
+                return false;
+            var files = imageDir.GetFiles(filterPattern).ToList();
 
             Debug.writeLine("Found '" + files.Count + "' Images.", ErrorLevel.VERBOSE);
 
