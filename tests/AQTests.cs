@@ -43,7 +43,10 @@ namespace PCGeneric.Tests
                 var header = order["POHeaderLines_V2"][0].DeepClone();
                 header["poID"] = "700";
                 ((JArray)order["POHeaderLines_V2"]).Insert(0, header);
+                order["PODataLines_V2"][1]["qtyOrdered"] = "2";
                 workspace.writeJson("partscheck/aqclient/orders/1001.json", order);
+                // 1002's order 1 and its credit, synced before
+                workspace.select("aq/AQPartLog.mdb", "INSERT INTO PartLog (Est_no, OrderNo, TransType, OrdQty, InvTot, sInvNum) VALUES (1002, 1, 'ORD', 1, 700, 'INV-5'), (1002, 1, 'RTN', 1, 0, '')");
 
                 workspace.run();
 
@@ -52,8 +55,8 @@ namespace PCGeneric.Tests
                 Assert.Equal(new[] { "R", "O", "", "C" }, lines.Take(4).Select(line => line["Part_ord_status"]));
                 Assert.Equal(new[] { "1", "300", "INV-9       01122026", "2026-12-01" }, new[] { lines[0]["Part_rec_qty"], lines[0]["Part_trade"], lines[0]["Remarks"], lines[0]["Part_ord_date"] });
 
-                var partLog = workspace.select("aq/AQPartLog.mdb", "SELECT Est_no, OrderNo, TransType, OrdQty, sInvNum FROM PartLog ORDER BY Est_no");
-                Assert.Equal(new[] { "1001 1 ORD 2 INV-9,", "1002 1 RTN 1 CR-77" }, partLog.Select(row => string.Join(" ", row.Values)));
+                var partLog = workspace.select("aq/AQPartLog.mdb", "SELECT Est_no, OrderNo, TransType, OrdQty, InvTot, sInvNum FROM PartLog ORDER BY Est_no, TransType");
+                Assert.Equal(new[] { "1001 1 ORD 2 1300 INV-9,", "1002 1 ORD 1 700 INV-5", "1002 1 RTN 1 700 CR-77" }, partLog.Select(row => string.Join(" ", row.Values)));
 
                 var invoice = workspace.select("aq/aqjobet2.mdb", "SELECT * FROM JobPart").Single();
                 Assert.Equal(new[] { "1001", "501", "INV-9", "300", "400", "2026-12-03" }, new[] { invoice["Est_no"], invoice["Job_no"], invoice["Invc_no"], invoice["Buy"], invoice["Sell"], invoice["Invd_d"] });

@@ -406,7 +406,7 @@ namespace PCGeneric.QuotePackages
                     iQtyRows++;
 
                     iOrdQty += int.Parse(dataLine.qtyOrdered);
-                    dInvTotal += double.Parse(dataLine.partCost);
+                    dInvTotal += double.Parse(dataLine.partCost) * int.Parse(dataLine.qtyOrdered);
                     if (!invNrAry.Contains(dataLine.supplierCreditNr))
                         invNrAry.Add(dataLine.supplierCreditNr);
                 }
@@ -467,7 +467,7 @@ namespace PCGeneric.QuotePackages
 
                     iOrdQty += int.Parse(dataLine.qtyOrdered);
                     totalQtySupplied += int.Parse(dataLine.qtySupplied);
-                    dInvTotal += double.Parse(dataLine.partCost);
+                    dInvTotal += double.Parse(dataLine.partCost) * int.Parse(dataLine.qtyOrdered);
                     if (!invNrAry.Contains(dataLine.supplierInvNr))
                         invNrAry.Add(dataLine.supplierInvNr);
                 }
@@ -538,7 +538,7 @@ namespace PCGeneric.QuotePackages
                             OrdQty = {5},
                             InvTot = {6},
                             sInvNum = '{7}'
-                          WHERE Est_No = {8} and OrderNo = {9}";
+                          WHERE Est_No = {8} and OrderNo = {9}" + strCredit;
 
                 Database.insert(PartLogDatabase, sql, tmpComapnyCode, tmpCompanyName, sDeliveryDate, sOrdType, sTransType, iQtyRows.ToString(), dInvTotal, newSup, header.quoteNr, strVersion);
             }
