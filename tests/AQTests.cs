@@ -116,5 +116,19 @@ namespace PCGeneric.Tests
                 Assert.Equal("1925", workspace.select("aq/aqqte.mdb", "SELECT Est_amt FROM ovd WHERE Est_no = 1002")[0]["Est_amt"]);
             }
         }
+
+        [Fact]
+        public void aNewLineOnAQuoteWithoutCCLinesIsTheFirstOne()
+        {
+            using (var workspace = Workspace.withDatabases("aqclient", "aq"))
+            {
+                workspace.select("aq/aqqtet.mdb", "UPDATE qtet SET Part_CC = 'N', Part_cc_ln = 0 WHERE Est_no = 1002");
+
+                workspace.run();
+
+                Assert.Equal("6 1", string.Join(" ", workspace.select("aq/aqqtet.mdb", "SELECT LnSeq, Part_cc_ln FROM qtet WHERE Part_no = 'KD53-69-12Z'").Single().Values));
+                Assert.Equal("6", (string)workspace.json("partscheck/aqclient/newlines.json").Single()["lineNo"]);
+            }
+        }
     }
 }

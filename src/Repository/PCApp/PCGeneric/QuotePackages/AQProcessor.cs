@@ -1048,7 +1048,7 @@ namespace PCGeneric.QuotePackages
 
         protected void writeRemotePriceUpdateNewLine(AQPriceUpdate priceUpdate)
         {
-            String sql = @"SELECT MAX(Part_cc_ln) + 1 as partCCLn from qtet where Part_CC = 'Y' and Est_no = {0}";
+            String sql = @"SELECT IIF(MAX(Part_cc_ln) IS NULL, 0, MAX(Part_cc_ln)) + 1 as partCCLn from qtet where Part_CC = 'Y' and Est_no = {0}";
             List<Dictionary<String, String>> rows = Database.select(AQQTETDatabase, sql, priceUpdate.quoteNumber);
             String partCCLn = rows[0]["partCCLn"];
 
