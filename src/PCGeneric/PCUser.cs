@@ -92,6 +92,9 @@ namespace PCGeneric
                 this.updateConfigFile(instance, result);
             }
 
+            if (result == null && instance.exists())
+                result = this.createConfigDataFromInstance(instance);
+
             return result;
         }
 
@@ -148,7 +151,10 @@ namespace PCGeneric
 
         protected void updateConfigFile(EVVOVANTools.ConfigInstance instance, PartscheckSoap.PartscheckService.ConfigData data)
         {
-            instance.set("File", "lastUpdated", DateTime.Now.ToString("dd/MM/yy HH:mm:ss"));
+            if (data == null)
+                return;
+
+            instance.set("File", "lastUpdated", DateTime.Now.ToString("dd/MM/yy HH:mm:ss", new CultureInfo("en-US")));
             instance.set("Config", "ConfigID", data.ConfigID);
             instance.set("Config", "ConfigPath", data.ConfigPath);
             instance.set("Config", "ConfigPeakStart", data.ConfigPeakStart);
