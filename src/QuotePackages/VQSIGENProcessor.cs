@@ -6,6 +6,7 @@ using EVVOVANTools;
 using EVVOVANLib;
 using Database = EVVOVANLib.Database;
 using System.IO;
+using System.Globalization;
 
 namespace PCGeneric.QuotePackages
 {
@@ -256,7 +257,7 @@ where QUI_QUB_ID = {0} and QUI_NUMBER = {7};";
             string side = findSideString(description);
             description = getCleanDescription(description, side);
             side = findSideLetter(side);
-            Database.update(database, sql, data[0]["qubId".ToUpper()], escapeSqlString(description), escapeSqlString(side), int.Parse(priceUpdate.quantityRequested),double.Parse(priceUpdate.insurerListPrice),escapeSqlString(priceUpdate.insurerPartNumber), double.Parse(priceUpdate.costPrice), int.Parse(priceUpdate.lineNumber));
+            Database.update(database, sql, data[0]["qubId".ToUpper()], escapeSqlString(description), escapeSqlString(side), int.Parse(priceUpdate.quantityRequested),double.Parse(priceUpdate.insurerListPrice, CultureInfo.InvariantCulture),escapeSqlString(priceUpdate.insurerPartNumber), double.Parse(priceUpdate.costPrice, CultureInfo.InvariantCulture), int.Parse(priceUpdate.lineNumber));
         }
 
         public string convertItemType(string type)
@@ -361,9 +362,9 @@ FROM QUOTE_BODY";
             side = findSideLetter(side);
 
             int quantity = int.Parse(priceUpdate.quantityRequested);
-            double insurerListPrice = double.Parse(priceUpdate.insurerListPrice);
+            double insurerListPrice = double.Parse(priceUpdate.insurerListPrice, CultureInfo.InvariantCulture);
             string orderStatus = "Not Ordered";
-            Database.insert(database, sql, escapeSqlString(priceUpdate.quoteNumber.PadLeft(7, '0')), quantity, insurerListPrice, convertItemType(priceUpdate.itemType), orderStatus, escapeSqlString(description), escapeSqlString(priceUpdate.insurerPartNumber), escapeSqlString(side), double.Parse(priceUpdate.costPrice));
+            Database.insert(database, sql, escapeSqlString(priceUpdate.quoteNumber.PadLeft(7, '0')), quantity, insurerListPrice, convertItemType(priceUpdate.itemType), orderStatus, escapeSqlString(description), escapeSqlString(priceUpdate.insurerPartNumber), escapeSqlString(side), double.Parse(priceUpdate.costPrice, CultureInfo.InvariantCulture));
 
             sql = @"select 
     qi.QUI_ID, qi.QUI_NUMBER 
