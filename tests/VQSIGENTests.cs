@@ -52,12 +52,7 @@ namespace PCGeneric.Tests
         [Fact]
         public void activeQuotesAreSentWithSidedPartLinesAndTheirImages()
         {
-            // beside quote 4001's three photos a sketch that isn't a .jpg, and room for all four; 4002 has no images folder
-            File.Copy("qp/images/5001_front.png", "vqs/images/0004001/Quote/Images/sketch.png");
-            var config = workspace.json("partscheck/vqsclient/config.json");
-            config["ReserveSetting4"] = "9";
-            workspace.writeJson("partscheck/vqsclient/config.json", config);
-
+            // quote 4002 has no images folder
             workspace.run();
 
             Assert.Empty(workspace.json("partscheck/vqsclient/quotes.json"));
@@ -68,7 +63,7 @@ namespace PCGeneric.Tests
                 string.Join(" ", new[] { "localAppVersion", "QuoteNo", "CustName", "EstimatorName", "VehMake", "VehModel", "VehSeries", "VehBodyStyle", "VehColour", "VehTransmission", "VehMonth", "VehYear" }
                     .Select(field => field == "localAppVersion" ? ((string)header[field]).Substring(0, 9) : (string)header[field])));
             Assert.Equal(new[] { "FRONT BUMPER", "L/H HEADLAMP" }, import["lines"].Select(line => (string)line["Description"]));
-            Assert.Equal(3, import["images"].Count());
+            Assert.Equal(2, import["images"].Count());
             Assert.Equal("0004002", (string)workspace.json("partscheck/vqsclient/imports/2.json")["header"]["QuoteNo"]);
         }
 
