@@ -45,8 +45,8 @@ namespace PCGeneric.Tests
                 ((JArray)order["POHeaderLines_V2"]).Insert(0, header);
                 order["PODataLines_V2"][1]["qtyOrdered"] = "2";
                 workspace.writeJson("partscheck/aqclient/orders/1001.json", order);
-                // 1002's order 1 and its credit, synced before
-                workspace.select("aq/AQPartLog.mdb", "INSERT INTO PartLog (Est_no, OrderNo, TransType, OrdQty, InvTot, sInvNum) VALUES (1002, 1, 'ORD', 1, 700, 'INV-5'), (1002, 1, 'RTN', 1, 0, '')");
+                // 1002's order 1 and its credit, and a credit of 1001's order 1, synced before
+                workspace.select("aq/AQPartLog.mdb", "INSERT INTO PartLog (Est_no, OrderNo, TransType, OrdQty, InvTot, sInvNum) VALUES (1002, 1, 'ORD', 1, 700, 'INV-5'), (1002, 1, 'RTN', 1, 0, ''), (1001, 1, 'RTN', 1, 300, 'CR-6')");
 
                 workspace.run();
 
@@ -56,13 +56,13 @@ namespace PCGeneric.Tests
                 Assert.Equal(new[] { "1", "300", "INV-9       01122026", "2026-12-01" }, new[] { lines[0]["Part_rec_qty"], lines[0]["Part_trade"], lines[0]["Remarks"], lines[0]["Part_ord_date"] });
 
                 var partLog = workspace.select("aq/AQPartLog.mdb", "SELECT Est_no, OrderNo, TransType, OrdQty, InvTot, sInvNum FROM PartLog ORDER BY Est_no, TransType");
-                Assert.Equal(new[] { "1001 1 ORD 2 1300 INV-9,", "1002 1 ORD 1 700 INV-5", "1002 1 RTN 1 700 CR-77" }, partLog.Select(row => string.Join(" ", row.Values)));
+                Assert.Equal(new[] { "1001 1 ORD 2 1300 INV-9,", "1001 1 RTN 1 300 CR-6", "1002 1 ORD 1 700 INV-5", "1002 1 RTN 1 700 CR-77" }, partLog.Select(row => string.Join(" ", row.Values)));
 
                 var invoice = workspace.select("aq/aqjobet2.mdb", "SELECT * FROM JobPart").Single();
                 Assert.Equal(new[] { "1001", "501", "INV-9", "300", "400", "2026-12-03" }, new[] { invoice["Est_no"], invoice["Job_no"], invoice["Invc_no"], invoice["Buy"], invoice["Sell"], invoice["Invd_d"] });
 
                 var ovd = workspace.select("aq/aqqte.mdb", "SELECT Part_sup, Part_ord_date, Part_return_no FROM ovd ORDER BY Est_no");
-                Assert.Equal("Acme Parts 2026-12-01 0", string.Join(" ", ovd[0].Values));
+                Assert.Equal("Acme Parts 2026-12-01 1", string.Join(" ", ovd[0].Values));
                 Assert.Equal("Mazda Parts 2026-12-02 1", string.Join(" ", ovd[1].Values));
 
                 Assert.Subset(statusFlags(workspace).ToHashSet(), new[] { "9001=R", "9002=O", "9004=C" }.ToHashSet());

@@ -367,6 +367,8 @@ namespace PCGeneric.QuotePackages
             String strCredit = "";
             if (header.isCredit == "1")
                 strCredit = " and TransType = 'RTN'";
+            else
+                strCredit = " and (TransType IS NULL or TransType <> 'RTN')";
 
             String sql = "SELECT * FROM PartLog where Est_no = {0} and OrderNo = {1}" + strCredit;
             List<Dictionary<String, String>> results = Database.select(PartLogDatabase, sql, header.quoteNr, strVersion);
