@@ -151,9 +151,7 @@ namespace PCGeneric.Quote
         {
             using (StreamReader quoteReader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read)))
             {
-                string xml = quoteReader.ReadToEnd();
-                quoteReader.Close();
-                return xml;
+                return quoteReader.ReadToEnd();
             }
         }
     }
