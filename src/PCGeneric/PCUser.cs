@@ -61,16 +61,16 @@ namespace PCGeneric
             {
                 instance.read();
 
-                string _lastUpdated = instance.get("File", "lastUpdated", null);
+                string lastUpdated = instance.get("File", "lastUpdated", null);
 
                 DateTime updated = DateTime.Now.AddYears(-100);
 
-                if (_lastUpdated == null)
+                if (lastUpdated == null)
                 {
                     result = this.pullConfig();
                     this.updateConfigFile(instance, result);
                 }
-                else if(!DateTime.TryParseExact(_lastUpdated, "dd/MM/yy HH:mm:ss", new CultureInfo("en-US"), DateTimeStyles.None, out updated))
+                else if(!DateTime.TryParseExact(lastUpdated, "dd/MM/yy HH:mm:ss", new CultureInfo("en-US"), DateTimeStyles.None, out updated))
                 {
                     result = this.pullConfig();
                     this.updateConfigFile(instance, result);
@@ -204,7 +204,7 @@ namespace PCGeneric
 
                 switch (this.quotePackage)
                 {
-                    case 2: //AQ
+                    case QuotePackages.AQProcessor.id:
                         this.filterPattern = configData.ReserveSetting3;
 
                         try
@@ -219,7 +219,7 @@ namespace PCGeneric
                         processor = new QuotePackages.AQProcessor(hash, this.databasePath, this.imagesPath, maxImages);
                         break;
 
-                    case 7: //QP
+                    case QuotePackages.QPProcessor.id:
                         this.filterPattern = configData.ReserveSetting3;
 
                         try
@@ -234,7 +234,7 @@ namespace PCGeneric
                         processor = new QuotePackages.QPProcessor(hash, this.databasePath, this.imagesPath, maxImages);
                         break;
 
-                    case 8: //VQSIGEN
+                    case QuotePackages.VQSIGENProcessor.id:
                         this.filterPattern = configData.ReserveSetting3;
 
                         try
@@ -249,7 +249,7 @@ namespace PCGeneric
                         processor = new QuotePackages.VQSIGENProcessor(hash, this.databasePath, this.imagesPath, maxImages);
                         break;
 
-                    case 9: //XML
+                    case QuotePackages.XMLProcessor.id:
                         this.filterPattern = configData.ReserveSetting1;
 
                         try
@@ -264,7 +264,7 @@ namespace PCGeneric
                         processor = new QuotePackages.XMLProcessor(hash, this.databasePath);
                         break;
 
-                    case 11: //O4B
+                    case QuotePackages.O4BProcessor.id:
                         this.filterPattern = configData.ReserveSetting3;
 
                         try
