@@ -83,15 +83,15 @@ namespace PCGeneric
         /// Processes quote request returning true or false based upon
         /// success of the operation.
         /// </summary>
-        /// <param name="quoteNumber">
-        /// Quote number being processed.
+        /// <param name="quote">
+        /// Quote being processed.
         /// </param>
         /// <returns>
         /// True if processed, otherwise false.
         /// </returns>
-        public bool processQuoteRequest(BaseQuote quoteNumber, string filterPattern)
+        public bool processQuoteRequest(BaseQuote quote, string filterPattern)
         {
-            switch (quoteNumber.ToString().ToUpperInvariant())
+            switch (quote.ToString().ToUpperInvariant())
             {
                 case "UPDATE_CONFIG":
                     return true;
@@ -100,7 +100,7 @@ namespace PCGeneric
                 default:
                     break;
             }
-            return this.sendQuote(quoteNumber, filterPattern);
+            return this.sendQuote(quote, filterPattern);
         }
 
         /// <summary>
