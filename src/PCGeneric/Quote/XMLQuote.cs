@@ -59,9 +59,9 @@ namespace PCGeneric.Quote
             var header = new HeaderLines();
             header.localAppVersion = "XML|v" + Config.getVersion();
             header.QuoteNo = quoteNumber;
-            var estimateNodes = xmlDocument.GetElementsByTagName("Model");
+            var modelNodes = xmlDocument.GetElementsByTagName("Model");
 
-            foreach (XmlNode modelNode in estimateNodes)
+            foreach (XmlNode modelNode in modelNodes)
             {
                 string modelType = modelNode.Attributes["xsi:type"]?.Value;
                 if (modelType != "FullModelType") continue;
@@ -108,15 +108,15 @@ namespace PCGeneric.Quote
         public DataLines[] getDataLines()
         {
             List<DataLines> dataLines = new List<DataLines>();
-            var estimateNodes = xmlDocument.GetElementsByTagName("Part");
+            var partNodes = xmlDocument.GetElementsByTagName("Part");
 
-            foreach (XmlNode estimateNode in estimateNodes)
+            foreach (XmlNode partNode in partNodes)
             {
-                string model = estimateNode.Attributes["xsi:type"]?.Value;
-                if (model != "ValidPartType") continue;
+                string partType = partNode.Attributes["xsi:type"]?.Value;
+                if (partType != "ValidPartType") continue;
                 DataLines dataLine = new DataLines();
                 dataLine.QuoteNo = quoteNumber;
-                foreach (XmlNode node in estimateNode.ChildNodes)
+                foreach (XmlNode node in partNode.ChildNodes)
                 {
                     switch (node.Name)
                     {
