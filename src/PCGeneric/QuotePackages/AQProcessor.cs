@@ -82,7 +82,7 @@ namespace PCGeneric.QuotePackages
                 return new List<BaseQuote>();
             }
 
-            return rtn.ToList();
+            return rtn;
         }
 
         public override void clearQuoteToUpdate(List<BaseQuote> quotesToUpdate)

@@ -49,7 +49,7 @@ namespace PCGeneric.QuotePackages
                 Debug.writeLine("Getting Quotes To Update Failed: " + e.Message, ErrorLevel.ERROR, e);
                 return new List<BaseQuote>();
             }
-            return ret.ToList();
+            return ret;
         }
 
         public override void clearQuoteToUpdate(List<BaseQuote> quotesToUpdate)
