@@ -62,7 +62,7 @@ namespace PCGeneric.QuotePackages
                 Debug.writeLine("Getting Quotes To Update Failed: " + ex.Message, ErrorLevel.MISSING, ex);
                 return new List<PCGeneric.Quote.BaseQuote>();
             }
-            return quotes.ToList();
+            return quotes;
         }
 
         public override void clearQuoteToUpdate(List<PCGeneric.Quote.BaseQuote> quotesToUpdate)
@@ -138,7 +138,6 @@ namespace PCGeneric.QuotePackages
 
             header.VehModelNo = "";
             header.VehSeries = "";
-            header.VehModelNo = "";
 
             return header;
         }
@@ -168,7 +167,7 @@ where [Sales Order Number] = '{0}';";
         {
             string maxPItemNo = getMaxPItemNo(quoteNumber);
             string sql_updateNewlyAdded = @"update [Quotation Parts] set PItemNo = ({1} + ItemNo) where [Sales Order Number] = '{0}' and PItemNo is null";
-            Database.update(database, sql_updateNewlyAdded, escapeSql(quoteNumber), getMaxPItemNo(quoteNumber));
+            Database.update(database, sql_updateNewlyAdded, escapeSql(quoteNumber), maxPItemNo);
         }
 
         public override DataLines[] getDataLines(PCGeneric.Quote.BaseQuote quote, string filterPattern)
@@ -284,7 +283,7 @@ where [Sales Order Number] = '{0}' and PItemNo = {1};";
                 Debug.writeLine("No line '" + dataLine.LineNo + "' in quote '" + header.quoteNr + "' for purchase order '" + header.poNumber + "'", ErrorLevel.CRITICAL);
                 return;
             }
-            Dictionary<string, string> massage = JSON.decode<Dictionary<string, string>>(dataLine.partDescn);
+            Dictionary<string, string> dataLineExtra = JSON.decode<Dictionary<string, string>>(dataLine.partDescn);
 
             string sql_insert = @"insert into Indents
 (
@@ -317,7 +316,7 @@ true,{14});";
                 supplied = "true";
 
             Database.insert(database, sql_insert, escapeSql(jobId), escapeSql(header.poDate), escapeSql(header.poNumber), quoteLine["ItemNo"], sqlNumber(dataLine.qtyOrdered),
-                escapeSql(maxLengthString(massage["partDescn"], 50)), escapeSql(maxLengthString(header.supplierID, 50)), escapeSql(dataLine.partNr), sqlNumber(dataLine.partCost), quoteLine["List"], quoteLine["List"], ordered, supplied, escapeSql(dataLine.quoteNr), sqlNumber(dataLine.LineNo));
+                escapeSql(maxLengthString(dataLineExtra["partDescn"], 50)), escapeSql(maxLengthString(header.supplierID, 50)), escapeSql(dataLine.partNr), sqlNumber(dataLine.partCost), quoteLine["List"], quoteLine["List"], ordered, supplied, escapeSql(dataLine.quoteNr), sqlNumber(dataLine.LineNo));
         }
 
         public override void updateLineNumberItems() { }
@@ -363,7 +362,6 @@ where [Sales Order Number] = '{0}';";
             List<PriceUpdate> priceUpdates = PCSoap.fetchAllPriceUpdates(this.hash).ToList();
             if (priceUpdates.Count == 0)
                 return;
-            List<string> notAssessac = new List<string>();
 
             foreach (PriceUpdate priceUpdate in priceUpdates)
             {
