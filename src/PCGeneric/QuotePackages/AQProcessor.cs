@@ -352,8 +352,7 @@ namespace PCGeneric.QuotePackages
                 }
             }
 
-            int intVersion = int.Parse(sVersion);
-            return intVersion;
+            return int.Parse(sVersion);
         }
 
         // writePurchaseOrderHeader(PartscheckSoap.PartscheckService.PurchaseOrderHeader_V2 header, List<PartscheckSoap.PartscheckService.PurchaseOrderData_V2> dataLines)
@@ -383,15 +382,15 @@ namespace PCGeneric.QuotePackages
             List<String> invNrAry = new List<String>();
             Dictionary<String, Dictionary<String, String>> supplierInvNrData = new Dictionary<String, Dictionary<String, String>>();
 
-            String tmpComapnyCode = "";
+            String tmpCompanyCode = "";
             String tmpCompanyName = "";
             String tmpInvoiceDate = System.DateTime.Now.ToString("dd/MM/yy");
 
             if (dataLines.Count > 0)
             {
                 Dictionary<String, String> tmpDataRow = EVVOVANTools.JSON.decode<Dictionary<String, String>>(dataLines[0].partDescn);
-                tmpComapnyCode = maxLengthString(tmpDataRow["accountCode"], 8);
-                if (tmpComapnyCode == null) tmpComapnyCode = "";
+                tmpCompanyCode = maxLengthString(tmpDataRow["accountCode"], 8);
+                if (tmpCompanyCode == null) tmpCompanyCode = "";
                 tmpCompanyName = maxLengthString(tmpDataRow["supplierName"], 40);
                 if (tmpCompanyName == null) tmpCompanyName = "";
 
@@ -402,9 +401,8 @@ namespace PCGeneric.QuotePackages
             if (header.isCredit == "1")
             {
                 sTransType = "RTN";
-                foreach (PartscheckSoap.PartscheckService.PurchaseOrderData_V2 poj in dataLines)
+                foreach (PartscheckSoap.PartscheckService.PurchaseOrderData_V2 dataLine in dataLines)
                 {
-                    PartscheckSoap.PartscheckService.PurchaseOrderData_V2 dataLine = poj;
                     iQtyRows++;
 
                     iOrdQty += int.Parse(dataLine.qtyOrdered);
@@ -417,10 +415,8 @@ namespace PCGeneric.QuotePackages
             {
                 Debug.writeLine("Processing for invoices");
                 int totalQtySupplied = 0;
-                foreach (PartscheckSoap.PartscheckService.PurchaseOrderData_V2 poj in dataLines)
+                foreach (PartscheckSoap.PartscheckService.PurchaseOrderData_V2 dataLine in dataLines)
                 {
-                    PartscheckSoap.PartscheckService.PurchaseOrderData_V2 dataLine = poj;
-
                     try
                     {
                         if (int.Parse(dataLine.qtySupplied) > 0)
@@ -454,7 +450,7 @@ namespace PCGeneric.QuotePackages
                                 invoiceValues["companyName"] = tmpCompanyName;
                                 invoiceValues["quoteNumber"] = header.quoteNr;
                                 invoiceValues["poNumber"] = dataLine.poNumber;
-                                invoiceValues["reciptDate"] = tmpInvoiceDate;
+                                invoiceValues["receiptDate"] = tmpInvoiceDate;
                                 supplierInvNrData.Add(supplierInvoiceNumber, invoiceValues);
                             }
                         }
@@ -498,7 +494,7 @@ namespace PCGeneric.QuotePackages
                         supplierInvNrData[supplierInvoiceNumber]["listPrice"],
                         supplierInvNrData[supplierInvoiceNumber]["buyPrice"],
                         supplierInvNrData[supplierInvoiceNumber]["invoiceTotal"],
-                        supplierInvNrData[supplierInvoiceNumber]["reciptDate"]
+                        supplierInvNrData[supplierInvoiceNumber]["receiptDate"]
                     );
                 }
                 else
@@ -510,7 +506,7 @@ namespace PCGeneric.QuotePackages
                         supplierInvNrData[supplierInvoiceNumber]["buyPrice"],
                         supplierInvoiceNumber,
                         supplierInvNrData[supplierInvoiceNumber]["invoiceTotal"],
-                        supplierInvNrData[supplierInvoiceNumber]["reciptDate"]
+                        supplierInvNrData[supplierInvoiceNumber]["receiptDate"]
                     );
                 }
             }
@@ -527,7 +523,7 @@ namespace PCGeneric.QuotePackages
                         VALUES 
                             ({0},{1},'{2}','{3}','{4}','{5}','{6}',{7},{8},'{9}') ";
 
-                Database.insert(PartLogDatabase, sql, header.quoteNr, strVersion, tmpComapnyCode, tmpCompanyName, sDeliveryDate, sOrdType, sTransType, iQtyRows.ToString(), dInvTotal, newSup);
+                Database.insert(PartLogDatabase, sql, header.quoteNr, strVersion, tmpCompanyCode, tmpCompanyName, sDeliveryDate, sOrdType, sTransType, iQtyRows.ToString(), dInvTotal, newSup);
             }
             else
             {
@@ -542,7 +538,7 @@ namespace PCGeneric.QuotePackages
                             sInvNum = '{7}'
                           WHERE Est_No = {8} and OrderNo = {9}" + strCredit;
 
-                Database.insert(PartLogDatabase, sql, tmpComapnyCode, tmpCompanyName, sDeliveryDate, sOrdType, sTransType, iQtyRows.ToString(), dInvTotal, newSup, header.quoteNr, strVersion);
+                Database.insert(PartLogDatabase, sql, tmpCompanyCode, tmpCompanyName, sDeliveryDate, sOrdType, sTransType, iQtyRows.ToString(), dInvTotal, newSup, header.quoteNr, strVersion);
             }
 
             //Calculate and Validate Supplier Order Process
@@ -735,13 +731,13 @@ namespace PCGeneric.QuotePackages
                 packet.Add("draftID", this.draftId);
                 packet.Add("statusAry", this.statusUpdates);
                 Debug.writeLine("Sending Status Values ('" + this.poId + "', '" + this.draftId + "'): ", ErrorLevel.COM_SERVER);
-                int rowIdnex = 1;
+                int rowIndex = 1;
                 foreach (var statusUpdate in statusUpdates)
                 {
-                    Debug.writeLine("Row: " + rowIdnex, ErrorLevel.COM_SERVER);
+                    Debug.writeLine("Row: " + rowIndex, ErrorLevel.COM_SERVER);
                     Debug.writeLine("DraftItemId: " + statusUpdate["draftItemID"], ErrorLevel.COM_SERVER);
                     Debug.writeLine("newStatusFlag: " + statusUpdate["newStatusFlag"], ErrorLevel.COM_SERVER);
-                    rowIdnex++;
+                    rowIndex++;
                 }
                 String jsonStr = "JSON:" + EVVOVANTools.JSON.encode(packet);
 
@@ -767,9 +763,8 @@ namespace PCGeneric.QuotePackages
             // calculate number of invoice rows
             try
             {
-                foreach (PartscheckSoap.PartscheckService.PurchaseOrderData_V2 poj in dataLines)
+                foreach (PartscheckSoap.PartscheckService.PurchaseOrderData_V2 dLine in dataLines)
                 {
-                    PartscheckSoap.PartscheckService.PurchaseOrderData_V2 dLine = poj;
                     if (int.Parse(dLine.qtySupplied) > 0)
                         iNoInvoiceRows++;
                 }
@@ -843,18 +838,13 @@ namespace PCGeneric.QuotePackages
         {
             try
             {
-                // splits orders into richunks of multiple orders, per quote number
+                // splits orders into chunks of multiple orders, per quote number
                 // we iterate multiple times, because of performance reasons
                 Dictionary<String, List<PartscheckSoap.PartscheckService.PurchaseOrderData_V2>> quote_POLines = new Dictionary<string, List<PartscheckSoap.PartscheckService.PurchaseOrderData_V2>>();
 
-                String pRoId = this.hash;
-
-                string[] pordersAry = PartscheckSoap.PCSoap.getWaitingPurchaseOrderList(pRoId);
-                List<string> pOrders = pordersAry.ToList();
-
-                foreach (String po in pOrders)
+                foreach (String po in PartscheckSoap.PCSoap.getWaitingPurchaseOrderList(this.hash))
                 {
-                    PartscheckSoap.PartscheckService.OrderData_V2 orderData = PartscheckSoap.PCSoap.getPurchaseOrders(pRoId, po);
+                    PartscheckSoap.PartscheckService.OrderData_V2 orderData = PartscheckSoap.PCSoap.getPurchaseOrders(this.hash, po);
                     foreach (PartscheckSoap.PartscheckService.PurchaseOrderData_V2 pod in orderData.PODataLines_V2)
                     {
                         if (quote_POLines.ContainsKey(pod.poID))
@@ -880,7 +870,7 @@ namespace PCGeneric.QuotePackages
                         writePurchaseOrderHeader(poh, quote_POLines[poh.poID]);
                         sendQuotePackageStatusValues();
 
-                        PartscheckSoap.PCSoap.purchaseOrderSynced(pRoId, poh.quoteNr);
+                        PartscheckSoap.PCSoap.purchaseOrderSynced(this.hash, poh.quoteNr);
                     }
                 }
             }
