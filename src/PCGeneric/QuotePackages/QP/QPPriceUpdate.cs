@@ -12,17 +12,14 @@ namespace PCGeneric.QuotePackages.QP
 
         public string getRateAmount()
         {
-            string insuranceMarkupAsStr = this.insurerMarkUp;
-            double insuranceMarkup = Double.Parse( insuranceMarkupAsStr );
+            double insuranceMarkup = Double.Parse( this.insurerMarkUp );
 
             if (insuranceMarkup == 0)
                 return "0";
 
-            string insuranceListPriceAsStr = this.insurerListPrice;
-            double insuranceListPrice = Double.Parse( insuranceListPriceAsStr );
+            double insuranceListPrice = Double.Parse( this.insurerListPrice );
 
-            string quantityRequestedAsStr = this.quantityRequested;
-            double quantityRequested = Double.Parse( quantityRequestedAsStr );
+            double quantityRequested = Double.Parse( this.quantityRequested );
 
             return Math.Round( insuranceListPrice * (insuranceMarkup / 100) , 2).ToString();
         }
