@@ -386,7 +386,7 @@ where qh.QUH_NUMBER = '{0}'
             else
             {
                 Debug.writeLine("New Line Id: " + data[0]["QUI_ID"], ErrorLevel.VERBOSE);
-                PartscheckSoap.PCSoap.updateNewItemLineNo(hash, priceUpdate.draftItemId, data[0]["QUI_NUMBER"].ToString());
+                PartscheckSoap.PCSoap.updateNewItemLineNo(hash, priceUpdate.draftItemId, data[0]["QUI_NUMBER"]);
             }
         }
 
