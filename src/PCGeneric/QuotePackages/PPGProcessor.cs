@@ -273,7 +273,7 @@ namespace PCGeneric.QuotePackages
                 dataLine.partDescn,
                 dataLine.partNr,
                 dataLine.LineNo,
-            dataLine.dateSent,
+                dataLine.dateSent,
                 dataLine.dateReceived,
                 dataLine.supplierInvNr,
                 dataLine.supplierCreditNr,
